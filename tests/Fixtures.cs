@@ -18,7 +18,7 @@ internal static class Fixtures
 
     private static readonly string Base = Path.Combine(Path.GetTempPath(), "stonavigator-tests-" + Guid.NewGuid().ToString("N"));
 
-    static Fixtures() => AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Base, true);
+    static Fixtures() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (Directory.Exists(Base)) Directory.Delete(Base, true); };
 
     public static string Temp() => Directory.CreateDirectory(Path.Combine(Base, Guid.NewGuid().ToString("N"))).FullName;
 

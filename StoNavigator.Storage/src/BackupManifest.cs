@@ -3,10 +3,10 @@ using System.Collections.Generic;
 namespace StoNavigator.Storage;
 
 /// <summary>
-/// Manifest für Backup-ZIP.
+/// Manifest of a backup ZIP.
 ///
-///   Format → Backup-Dateistruktur-Version, NICHT DB-Schema
-///   Schema → DB-Schema-Version
+///   Format → version of the backup's file layout, NOT the database schema
+///   Schema → database schema version
 /// </summary>
 public sealed record BackupManifest(
     int Format,
@@ -17,7 +17,7 @@ public sealed record BackupManifest(
     bool OriginalHashesVerified = true);
 
 /// <summary>
-/// Einzelner Eintrag im Backup-Manifest.
+/// One entry in the backup manifest.
 /// </summary>
 public sealed record BackupEntry(
     string Path,

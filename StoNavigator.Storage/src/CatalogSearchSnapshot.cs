@@ -2,7 +2,7 @@ using StoNavigator.Core;
 
 namespace StoNavigator.Storage;
 
-/// <summary>Unveränderlicher Momentstand für Suche, der die normalisierten Texte nur einmal berechnet.</summary>
+/// <summary>Immutable snapshot for search that normalizes the names only once.</summary>
 public sealed class CatalogSearchSnapshot
 {
     private readonly IReadOnlyList<CatalogRow> rows;
@@ -19,7 +19,7 @@ public sealed class CatalogSearchSnapshot
 
     public IReadOnlyList<CatalogRow> Rows => rows;
 
-    /// <summary>Sucht im Momentstand ohne Datenbankzugriff.</summary>
+    /// <summary>Searches the snapshot without touching the database.</summary>
     public IReadOnlyList<CatalogRow> Find(DocumentKind? kind = null, string? query = null,
         RevisionStatus? status = null)
     {

@@ -1,6 +1,6 @@
 namespace StoNavigator.Storage;
 
 /// <summary>
-/// Ergebnis einer Löschung mit Backup und der Anzahl betroffener Revisionen und Verknüpfungen.
+/// Outcome of a deletion, with its backup and the number of revisions and links it affected.
 /// </summary>
 public sealed record DocumentDeletion(string Backup, int Revisions, int Links);

@@ -1,7 +1,7 @@
 namespace StoNavigator.Storage;
 
 /// <summary>
-/// Ein Paketeintrag. Quellenbezüge reisen nicht im Eintrag selbst, sondern als eigene Einträge mit demselben
+/// A package entry. Source links do not travel in the entry itself but as separate entries with the same
 /// <paramref name="Key"/> (<see cref="PackageLink"/>).
 /// </summary>
 public sealed record PackageItem(
@@ -16,7 +16,7 @@ public sealed record PackageItem(
     string Origin,
     string? MissingReason = null);
 
-/// <summary>Ein Quellenbezug aus einem Paket.</summary>
+/// <summary>A source link from a package.</summary>
 public sealed record PackageLink(
     string Key,
     string FormKey,

@@ -1,4 +1,4 @@
 namespace StoNavigator.Storage;
 
-/// <summary>Ergebnis der Veröffentlichung mit vorbereitetem Backup.</summary>
+/// <summary>Outcome of publishing, with the backup prepared for it.</summary>
 public sealed record PublishedDraft(string RevisionId, string Backup);

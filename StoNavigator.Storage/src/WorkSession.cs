@@ -1,5 +1,5 @@
 namespace StoNavigator.Storage;
 
-/// <summary>Bearbeitungssitzung für eine Revision und ihre festgehaltene Arbeitsdatei.</summary>
+/// <summary>Editing session for a revision and its recorded working file.</summary>
 public sealed record WorkSession(string Id, string RevisionId, string RelativePath,
     string OriginalHash, string CreatedAt);

@@ -137,7 +137,7 @@ internal static class Program
         }
         finally
         {
-            // Любая ошибка открытия закрывает только документ, открытый именно этой командой.
+            // Any failure to open closes only the document that this command opened.
             if (!completed && word != null)
             {
                 if (document != null) document.Close(SaveChanges: 0);
@@ -203,7 +203,7 @@ internal static class Program
                 Visible: false,
                 OpenAndRepair: false,
                 NoEncodingDialog: true,
-                // Заведомо неверные пароли: защищённый паролем файл не откроется без запроса пароля.
+                // Deliberately wrong passwords: a password-protected file fails to open instead of asking for a password.
                 PasswordDocument: Guid.NewGuid().ToString(),
                 WritePasswordDocument: Guid.NewGuid().ToString());
             // -1 is wdNoProtection; any form of editing restriction stops the preview.
@@ -241,8 +241,8 @@ internal static class Program
                     // becomes 1224 px.
                     var width = Math.Max(1, (int)Math.Round(metafile.Width * 144f / metafile.HorizontalResolution));
                     var height = Math.Max(1, (int)Math.Round(metafile.Height * 144f / metafile.VerticalResolution));
-                    // 12000@144 dpi. Корректное преобразование разрешения исключает crop и
-                    // искусственное масштабирование; лимит защищает только от экстремальных данных.
+                    // 12000 px at 144 dpi. With the resolution converted correctly nothing is cropped or
+                    // scaled artificially; the limit only guards against extreme data.
                     if (width > 12000 || height > 12000)
                         throw new InvalidDataException("Размер страницы превышает допустимый.");
                     // The bitmap starts transparent; the white fill keeps page backgrounds opaque

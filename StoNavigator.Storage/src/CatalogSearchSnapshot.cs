@@ -14,7 +14,7 @@ public sealed class CatalogSearchSnapshot
         // Keyed by RevisionId, so duplicate revision ids in the rows make ToDictionary throw; each
         // name is normalized once here, not on every Find.
         rowText = rows.ToDictionary(r => r.RevisionId,
-            r => Core.SearchText.Normalize(r.Name));
+            r => SearchText.Normalize(r.Name));
     }
 
     public IReadOnlyList<CatalogRow> Rows => rows;
@@ -25,7 +25,7 @@ public sealed class CatalogSearchSnapshot
     {
         // A null or blank query yields no words, and All over no words is true, so only kind and
         // status filter.
-        string[] words = Core.SearchText.Normalize(query).Split(
+        string[] words = SearchText.Normalize(query).Split(
             (char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         // Each word must appear in the normalized name, in any order.
         return rows.Where(r =>
